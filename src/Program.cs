@@ -339,7 +339,6 @@ class UpdateForm : Form
                 Invoke(new Action(() =>
                 {
                     string backupDir = Path.Combine(pathBox.Text, "app.bak");
-                    string appDir = Path.Combine(pathBox.Text, "app");
                     statusLabel.Text = $"失败: {ex.Message}";
                     if (Directory.Exists(backupDir) && !Directory.Exists(appDir))
                     {
