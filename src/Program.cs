@@ -13,7 +13,7 @@ class UpdateForm : Form
     TextBox pathBox, changelogBrowser;
     Button browseBtn, updateBtn, repairBtn, reinstallBtn, conflictBtn;
     ProgressBar progressBar;
-    string serverUrl = "http://downloads.example";
+    string serverUrl = Environment.GetEnvironmentVariable("UPDATE_SERVER_URL") ?? "http://downloads.example";
     string downloadUrl = "";
     string remoteVersion = "";
     string localVersion = "";
