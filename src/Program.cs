@@ -228,6 +228,7 @@ class UpdateForm : Form
 
         new Thread(() =>
         {
+            bool backedUp = false;
             try
             {
                 WriteLog(target, $"=== {mode} started ===");
@@ -294,7 +295,7 @@ class UpdateForm : Form
                 SetStatus(50, "正在备份旧版本...");
                 string backupDir = Path.Combine(target, "app.bak");
                 try { if (Directory.Exists(backupDir)) Directory.Delete(backupDir, true); } catch { }
-                try { Directory.Move(appDir, backupDir); }
+                try { Directory.Move(appDir, backupDir); backedUp = true; }
                 catch { try { Directory.Delete(appDir, true); } catch { } }
                 WriteLog(target, "Backed up app/");
 
@@ -340,9 +341,9 @@ class UpdateForm : Form
                 {
                     string backupDir = Path.Combine(pathBox.Text, "app.bak");
                     statusLabel.Text = $"失败: {ex.Message}";
-                    if (Directory.Exists(backupDir) && !Directory.Exists(appDir))
+                    if (backedUp && Directory.Exists(backupDir))
                     {
-                        try { Directory.Move(backupDir, appDir); statusLabel.Text += " (已回滚)"; } catch { }
+                        try { DeleteDir(appDir); Directory.Move(backupDir, appDir); statusLabel.Text += " (已回滚)"; } catch { }
                     }
                     statusLabel.ForeColor = Color.FromArgb(248, 113, 113);
                     SetButtons(true);
