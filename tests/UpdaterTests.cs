@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -37,7 +36,7 @@ public class UpdateServer : IDisposable
         }
     }
 
-    public void Dispose() { process.Kill(); if (Directory.Exists(Home)) Directory.Delete(Home, true); }
+    public void Dispose() => process.Kill();
 }
 
 public class UpdaterTests : IClassFixture<UpdateServer>, IDisposable
@@ -96,12 +95,12 @@ public class UpdaterTests : IClassFixture<UpdateServer>, IDisposable
         SetPath(stick);
     }
 
-    static void Until(Func<bool> done, int ms = 30000)
+    static void Until(Func<bool> done)
     {
         var clock = Stopwatch.StartNew();
         while (!done())
         {
-            Assert.True(clock.ElapsedMilliseconds < ms, "timed out");
+            Assert.True(clock.ElapsedMilliseconds < 30000, "timed out");
             Thread.Sleep(100);
         }
     }
