@@ -89,15 +89,17 @@ class UpdateForm : Form
         }
 
         CheckConflict();
-        new Thread(() => FetchVersionInfo()).Start();
+        CreateHandle();
+        var fetch = new Thread(() => FetchVersionInfo());
+        fetch.Start();
 
         if (mode == "update")
         {
-            new Thread(() => { Thread.Sleep(1000); Invoke(new Action(() => DoAction("update"))); }).Start();
+            new Thread(() => { Thread.Sleep(1000); fetch.Join(); try { Invoke(new Action(() => DoAction("update"))); } catch { } }).Start();
         }
         else if (mode == "repair")
         {
-            new Thread(() => { Thread.Sleep(1000); Invoke(new Action(() => DoAction("repair"))); }).Start();
+            new Thread(() => { Thread.Sleep(1000); fetch.Join(); try { Invoke(new Action(() => DoAction("repair"))); } catch { } }).Start();
         }
     }
 
@@ -163,7 +165,8 @@ class UpdateForm : Form
         }
         catch (Exception ex)
         {
-            Invoke(new Action(() => { versionLabel.Text = $"版本检测失败: {ex.Message}"; statusLabel.Text = "可以尝试深度修复或完全重装"; }));
+            try { Invoke(new Action(() => { versionLabel.Text = $"版本检测失败: {ex.Message}"; statusLabel.Text = "可以尝试深度修复或完全重装"; })); }
+            catch { }
         }
     }
 

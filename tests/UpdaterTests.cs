@@ -16,7 +16,7 @@ public class UpdateServer : IDisposable
     public static readonly string ExeDir = Path.GetDirectoryName(typeof(UpdateForm).Assembly.Location);
     public static readonly string Stubs = Path.GetFullPath(Path.Combine(ExeDir, "..", "..", "..", "..", "stubs"));
     public static readonly string Home = Path.Combine(Path.GetTempPath(), "updater-tests-home");
-    public readonly string Url;
+    public readonly string Url, SlowUrl;
     readonly Process process;
 
     public UpdateServer()
@@ -24,16 +24,28 @@ public class UpdateServer : IDisposable
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        int port = FreePort();
         Url = "http://127.0.0.1:" + port;
+        // A slow network: this address answers each request after 1.5 s by redirecting it to the stand-in.
+        SlowUrl = "http://127.0.0.1:" + FreePort();
+        var slow = new HttpListener();
+        slow.Prefixes.Add(SlowUrl + "/");
+        slow.Start();
+        new Thread(() => { while (true) { var c = slow.GetContext(); Thread.Sleep(1500); c.Response.Redirect(Url + c.Request.RawUrl); c.Response.Close(); } }) { IsBackground = true }.Start();
         process = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(Stubs, "update_server.py")}\" {port}") { UseShellExecute = false });
         for (int i = 0; i < 100; i++)
         {
             try { new TcpClient("127.0.0.1", port).Close(); return; } catch (SocketException) { Thread.Sleep(100); }
         }
+    }
+
+    static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     public void Dispose() => process.Kill();
@@ -44,13 +56,15 @@ public class UpdaterTests : IClassFixture<UpdateServer>, IDisposable
     // Controls in the order UpdateForm adds them.
     const int VersionLabel = 1, Changelog = 2, PathBox = 4, ConflictLabel = 6, ConflictButton = 7, StatusLabel = 9;
     static readonly string ExeDir = UpdateServer.ExeDir, Stubs = UpdateServer.Stubs;
-    readonly string server, stick = Path.Combine(Path.GetTempPath(), "updater-tests-stick");
+    readonly string server, slowServer, stick = Path.Combine(Path.GetTempPath(), "updater-tests-stick");
     Form form;
     Thread ui;
+    int showAfter;
 
     public UpdaterTests(UpdateServer fixture)
     {
         server = fixture.Url;
+        slowServer = fixture.SlowUrl;
         Environment.SetEnvironmentVariable("UPDATE_SERVER_URL", server);
         Copy(Path.Combine(Stubs, "sample"), stick);
     }
@@ -74,13 +88,13 @@ public class UpdaterTests : IClassFixture<UpdateServer>, IDisposable
         }
     }
 
-    // Runs the window as Main does (or Main itself, given arguments) on an STA thread and waits for it to show.
+    // Runs the window as Main does, shown showAfter ms after it is built (or Main itself, given arguments), on an STA thread and waits for it to show.
     void Open(params string[] args)
     {
         ui = new Thread(() =>
         {
             if (args.Length > 0) typeof(UpdateForm).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { args });
-            else Application.Run(new UpdateForm(""));
+            else { var built = new UpdateForm(""); Thread.Sleep(showAfter); Application.Run(built); }
         });
         ui.SetApartmentState(ApartmentState.STA);
         ui.Start();
@@ -176,6 +190,8 @@ public class UpdaterTests : IClassFixture<UpdateServer>, IDisposable
     public void VersionCheck_ServerUnreachable()
     {
         Environment.SetEnvironmentVariable("UPDATE_SERVER_URL", "http://127.0.0.1:1");
+        // A slow start: the check fails before the window is shown, and the failure shows once it is.
+        showAfter = 2000;
         Open();
         Until(() => TextOf(VersionLabel).StartsWith("版本检测失败: "));
         Assert.Equal("可以尝试深度修复或完全重装", TextOf(StatusLabel));
@@ -316,6 +332,8 @@ public class UpdaterTests : IClassFixture<UpdateServer>, IDisposable
     public void CommandLine_ModeUpdateRunsByItself()
     {
         Copy(Path.Combine(Stubs, "sample"), ExeDir);
+        // The version check answers after the one second that the action waits.
+        Environment.SetEnvironmentVariable("UPDATE_SERVER_URL", slowServer);
         Open("--mode", "update");
         Assert.Equal("更新成功！", Finish());
         Assert.Contains("\"2.0.0\"", Version(ExeDir));
