@@ -307,13 +307,16 @@ class UpdateForm : Form
                 Directory.CreateDirectory(appDir);
                 try
                 {
-                    var p = new Process { StartInfo = new ProcessStartInfo("tar", $"-xf \"{updateZip}\" -C \"{appDir}\"") { CreateNoWindow = true, UseShellExecute = false } };
-                    p.Start(); p.WaitForExit(600000);
-                    if (p.ExitCode != 0) throw new Exception("tar exit " + p.ExitCode);
+                    using (var p = new Process { StartInfo = new ProcessStartInfo("tar", $"-xf \"{updateZip}\" -C \"{appDir}\"") { CreateNoWindow = true, UseShellExecute = false } })
+                    {
+                        p.Start(); if (!p.WaitForExit(600000)) { p.Kill(); p.WaitForExit(); }
+                        if (p.ExitCode != 0) throw new Exception("tar exit " + p.ExitCode);
+                    }
                 }
                 catch
                 {
                     SetStatus(65, "正在安装（较慢）...");
+                    DeleteDir(appDir); Directory.CreateDirectory(appDir);
                     ZipFile.ExtractToDirectory(updateZip, appDir);
                 }
                 SetStatus(90, "安装完成");

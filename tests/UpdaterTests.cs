@@ -125,6 +125,19 @@ public class UpdaterTests : IClassFixture<UpdateServer>, IDisposable
     void Click(Control button) => form.BeginInvoke(new Action(((IButtonControl)button).PerformClick));
     void Click(string text) => Click(Ui(() => form.Controls.OfType<Button>().First(b => b.Text == text)));
 
+    // Runs act with a command of this name first on PATH, a shell script.
+    static void WithCommand(string name, string script, Action act)
+    {
+        string bin = Path.Combine(UpdateServer.Home, "bin");
+        Directory.CreateDirectory(bin);
+        File.WriteAllText(Path.Combine(bin, name), "#!/bin/sh\n" + script + "\n");
+        Process.Start("chmod", $"+x \"{Path.Combine(bin, name)}\"").WaitForExit();
+        string path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try { act(); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
+
     // Waits for a message box or dialog with this caption (or holding a label with it) and returns it.
     Form Box(string caption)
     {
@@ -223,21 +236,15 @@ public class UpdaterTests : IClassFixture<UpdateServer>, IDisposable
         string roaming = Path.Combine(UpdateServer.Home, ".config", "openclaw"), local = Path.Combine(UpdateServer.Home, ".local", "share", "openclaw");
         Directory.CreateDirectory(roaming);
         Directory.CreateDirectory(local);
-        // A package manager on PATH that records how it was called.
-        string bin = Path.Combine(UpdateServer.Home, "bin"), calls = Path.Combine(UpdateServer.Home, "npm-calls");
-        Directory.CreateDirectory(bin);
-        File.WriteAllText(Path.Combine(bin, "npm"), $"#!/bin/sh\necho \"$@\" > '{calls}'\n");
-        Process.Start("chmod", $"+x \"{Path.Combine(bin, "npm")}\"").WaitForExit();
-        string path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
-        try
+        // A package manager that records how it was called.
+        string calls = Path.Combine(UpdateServer.Home, "npm-calls");
+        WithCommand("npm", $"echo \"$@\" > '{calls}'", () =>
         {
             Open();
             Assert.True(Ui(() => form.Controls[ConflictLabel].Visible && form.Controls[ConflictButton].Visible));
             Click(Ui(() => form.Controls[ConflictButton]));
             Assert.Equal("本地 OpenClaw 已清理完成", Answer("完成", "OK"));
-        }
-        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        });
         Assert.Contains("已清理", TextOf(ConflictLabel));
         Assert.False(Directory.Exists(roaming) || Directory.Exists(local));
         Assert.Equal("uninstall -g openclaw\n", File.ReadAllText(calls));
@@ -247,8 +254,12 @@ public class UpdaterTests : IClassFixture<UpdateServer>, IDisposable
     public void Update_DownloadsAndInstallsRelease()
     {
         OpenAtStick();
-        Click("一键更新");
-        Assert.Equal("更新成功！", Finish());
+        // A tar that stops partway, leaving in app/ a file that the package holds too: the slower extraction still installs.
+        WithCommand("tar", "touch \"$4/changelog.txt\"; exit 2", () =>
+        {
+            Click("一键更新");
+            Assert.Equal("更新成功！", Finish());
+        });
         Assert.Contains("\"2.0.0\"", Version(stick));
         Assert.False(Directory.Exists(Path.Combine(stick, "app.bak")));
         Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "openclaw-update.zip")));
