@@ -342,10 +342,10 @@ class UpdateForm : Form
             }
             catch (Exception ex)
             {
-                WriteLog(pathBox.Text, $"ERROR: {ex.Message}");
+                WriteLog(target, $"ERROR: {ex.Message}");
                 Invoke(new Action(() =>
                 {
-                    string backupDir = Path.Combine(pathBox.Text, "app.bak");
+                    string backupDir = Path.Combine(target, "app.bak");
                     statusLabel.Text = $"失败: {ex.Message}";
                     if (backedUp && Directory.Exists(backupDir))
                     {
