@@ -422,7 +422,9 @@ class UpdateForm : Form
         {
             if (json[i] == '\\' && i + 1 < json.Length)
             {
-                sb.Append(json[i+1]);
+                char c = json[i+1];
+                if (c == 'u' && i + 5 < json.Length) { sb.Append((char)Convert.ToInt32(json.Substring(i + 2, 4), 16)); i += 4; }
+                else sb.Append(c == 'n' ? '\n' : c == 'r' ? '\r' : c == 't' ? '\t' : c == 'b' ? '\b' : c == 'f' ? '\f' : c);
                 i++;
             }
             else if (json[i] == '"')
