@@ -200,8 +200,8 @@ class UpdateForm : Form
         }
         try
         {
-            var p = new Process { StartInfo = new ProcessStartInfo("npm", "uninstall -g openclaw") { CreateNoWindow = true, UseShellExecute = false } };
-            p.Start(); p.WaitForExit(10000);
+            using (var p = new Process { StartInfo = new ProcessStartInfo("npm", "uninstall -g openclaw") { CreateNoWindow = true, UseShellExecute = false } })
+            { p.Start(); p.WaitForExit(10000); }
         }
         catch { }
         conflictLabel.Text = "✅ 本地 OpenClaw 已清理";
@@ -329,7 +329,7 @@ class UpdateForm : Form
                 SetStatus(100, "✅ 更新成功！正在启动...");
                 WriteLog(target, $"=== {mode} complete ===");
 
-                try { Process.Start(new ProcessStartInfo { FileName = Path.Combine(appDir, "OpenClaw.exe"), WorkingDirectory = appDir, UseShellExecute = true }); }
+                try { Process.Start(new ProcessStartInfo { FileName = Path.Combine(appDir, "OpenClaw.exe"), WorkingDirectory = appDir, UseShellExecute = true })?.Dispose(); }
                 catch { }
 
                 Thread.Sleep(2000);
@@ -362,8 +362,8 @@ class UpdateForm : Form
     {
         try
         {
-            var p = new Process { StartInfo = new ProcessStartInfo("taskkill", "/f /im " + name) { CreateNoWindow = true, UseShellExecute = false } };
-            p.Start(); p.WaitForExit(5000);
+            using (var p = new Process { StartInfo = new ProcessStartInfo("taskkill", "/f /im " + name) { CreateNoWindow = true, UseShellExecute = false } })
+            { p.Start(); p.WaitForExit(5000); }
         }
         catch { }
     }
