@@ -10,7 +10,7 @@ using System.Threading;
 class UpdateForm : Form
 {
     Label titleLabel, versionLabel, statusLabel, pathLabel, conflictLabel;
-    TextBox pathBox, changelogBrowser;
+    TextBox pathBox, changelogBox;
     Button browseBtn, updateBtn, repairBtn, reinstallBtn, conflictBtn;
     ProgressBar progressBar;
     string serverUrl = Environment.GetEnvironmentVariable("UPDATE_SERVER_URL") ?? "http://downloads.example";
@@ -31,7 +31,7 @@ class UpdateForm : Form
         titleLabel = new Label { Text = "龙虾便携助手 更新程序", Font = new Font("Microsoft YaHei", 14, FontStyle.Bold), Location = new Point(20, 12), Size = new Size(500, 30) };
         versionLabel = new Label { Text = "正在检测版本...", Font = new Font("Microsoft YaHei", 9), ForeColor = Color.FromArgb(148, 163, 184), Location = new Point(20, 45), Size = new Size(500, 20) };
 
-        changelogBrowser = new TextBox { Location = new Point(20, 70), Size = new Size(500, 200), Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Font = new Font("Microsoft YaHei", 10), BackColor = Color.FromArgb(30, 41, 59), ForeColor = Color.FromArgb(226, 232, 240), BorderStyle = BorderStyle.FixedSingle, Text = "正在加载更新说明..." };
+        changelogBox = new TextBox { Location = new Point(20, 70), Size = new Size(500, 200), Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Font = new Font("Microsoft YaHei", 10), BackColor = Color.FromArgb(30, 41, 59), ForeColor = Color.FromArgb(226, 232, 240), BorderStyle = BorderStyle.FixedSingle, Text = "正在加载更新说明..." };
 
         pathLabel = new Label { Text = "安装路径（自动检测U盘）：", Font = new Font("Microsoft YaHei", 9), ForeColor = Color.FromArgb(148, 163, 184), Location = new Point(20, 280), Size = new Size(300, 20) };
         pathBox = new TextBox { Location = new Point(20, 302), Size = new Size(400, 28), Font = new Font("Microsoft YaHei", 10), BackColor = Color.FromArgb(30, 41, 59), ForeColor = Color.White, BorderStyle = BorderStyle.FixedSingle };
@@ -62,7 +62,7 @@ class UpdateForm : Form
                     DoAction("reinstall");
         };
 
-        Controls.AddRange(new Control[] { titleLabel, versionLabel, changelogBrowser, pathLabel, pathBox, browseBtn, conflictLabel, conflictBtn, progressBar, statusLabel, updateBtn, repairBtn, reinstallBtn });
+        Controls.AddRange(new Control[] { titleLabel, versionLabel, changelogBox, pathLabel, pathBox, browseBtn, conflictLabel, conflictBtn, progressBar, statusLabel, updateBtn, repairBtn, reinstallBtn });
 
         // Auto detect
         string exeDir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
@@ -155,10 +155,10 @@ class UpdateForm : Form
                     // Display changelog in TextBox
                     if (!string.IsNullOrEmpty(changelogText) && changelogText.Length > 2)
                     {
-                        changelogBrowser.Text = changelogText;
+                        changelogBox.Text = changelogText;
                     }
                     else {
-                        changelogBrowser.Text = "暂无更新说明";
+                        changelogBox.Text = "暂无更新说明";
                     }
                 }));
             }
