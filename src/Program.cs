@@ -134,7 +134,6 @@ class UpdateForm : Form
                 string json = wc.DownloadString(serverUrl + "/api/version/v2");
                 remoteVersion = JsonValue(json, "version");
                 downloadUrl = JsonValue(json, "downloadUrl");
-                string changelogHtml = JsonValue(json, "changelog_html");
                 string changelogText = JsonValue(json, "changelog_text");
                 
                 // Fetch structured changelog too
@@ -416,7 +415,7 @@ class UpdateForm : Form
             return json.Substring(valStart, end - valStart).Trim();
         }
         valStart++; // skip opening quote
-        // For changelog_html, find the closing quote without requiring it to be followed by , or }
+        // Find the closing quote without requiring it to be followed by , or }
         var sb = new System.Text.StringBuilder();
         for (int i = valStart; i < json.Length; i++)
         {
